@@ -85,6 +85,8 @@ namespace SCTPerks
             }
 
             BindConfig();
+            // Refreshes the HUD line in game as soon as a setting changes, e.g. ShowInHud switched off.
+            Config.SettingChanged += (sender, args) => PerkHudPatch.Refresh();
 
             PerkIcons.Load(GetType().Assembly, Log);
             // Patches after the config is bound, so the Harmony hooks never see null entries.
