@@ -151,12 +151,9 @@ namespace SCTPerks.Tests
             TemporaryUpgradeChoice legendary = NewRun().CreateChoice(DiscoveryType, Legendary);
             Assert.Equal((Legendary, 2f), (legendary.rarity, legendary.delta));
 
-            With(PerkPlugin.MaxValue, 4.5f, () =>
-            {
-                TemporaryUpgradeManager run = NewRun(Legendary, Legendary);
-                Assert.Equal(4.5f, run.CreateChoice(DiscoveryType, Common).resultValue);
-                Assert.Equal(4.5f, run.CreateChoice(DiscoveryType, Legendary).resultValue);
-            });
+            TemporaryUpgradeManager run = NewRun(Legendary, Legendary);
+            Assert.Equal(5f, run.CreateChoice(DiscoveryType, Legendary).resultValue);
+            With(PerkPlugin.MaxValue, 4.5f, () => Assert.Equal(4.5f, run.CreateChoice(DiscoveryType, Common).resultValue));
         }
 
         [Fact]
@@ -208,27 +205,36 @@ namespace SCTPerks.Tests
         [Fact]
         public void BrokenTile_RevealsOreInRowsTwoToNPlusOne_ThreeWide()
         {
-            static Vector3Int[] Break(Vector2 direction, int amount)
+            var origin = new Vector3Int(0, 0, 0);
+            var blocks = new BlockManager();
+            (int, int)[] Hit(float x, float y, int amount, Driller driller)
             {
-                var blocks = new BlockManager();
-                for (int x = -4; x <= 4; x++)
+                blocks.ModifyTileDurability(origin, amount, new Vector2(x, y), driller);
+                return blocks.tiles.Where(t => t.Value.oreRevealed).Select(t => (t.Key.x, t.Key.y)).OrderBy(c => c).ToArray();
+            }
+            void NewGrid()
+            {
+                blocks = new BlockManager();
+                for (int i = 0; i < 81; i++)
                 {
-                    for (int y = -4; y <= 4; y++)
-                    {
-                        blocks.tiles[new Vector3Int(x, y, 0)] = new Tile { durability = 2, hasOre = true };
-                    }
+                    blocks.tiles[new Vector3Int(i % 9 - 4, i / 9 - 4, 0)] = new Tile { durability = 2, hasOre = true };
                 }
-                blocks.ModifyTileDurability(new Vector3Int(0, 0, 0), amount, direction, new Driller());
-                return blocks.tiles.Where(t => t.Value.oreRevealed).Select(t => t.Key).OrderBy(c => (c.x, c.y)).ToArray();
             }
 
             NewRun(Epic, Epic);
-            Assert.Equal(new[] { (2, -1), (2, 0), (2, 1), (3, -1), (3, 0), (3, 1) }, Break(new Vector2(1, 0.3f), 2).Select(c => (c.x, c.y)));
-            Assert.Equal(new[] { (-1, -3), (-1, -2), (0, -3), (0, -2), (1, -3), (1, -2) }, Break(new Vector2(0.2f, -0.9f), 2).Select(c => (c.x, c.y)));
-            Assert.Empty(Break(new Vector2(1, 0), 1));
+            NewGrid();
+            Assert.Empty(Hit(1, 0, 1, new Driller()));
+            Assert.Equal(new[] { (2, -1), (2, 0), (2, 1), (3, -1), (3, 0), (3, 1) }, Hit(1, 0.3f, 1, new Driller()));
+            NewGrid();
+            (int, int)[] down = { (-1, -3), (-1, -2), (0, -3), (0, -2), (1, -3), (1, -2) };
+            Assert.Equal(down, Hit(0.2f, -0.9f, 2, new Driller()));
+            Assert.Equal(down, Hit(1, 0, 2, new Driller()));
+            NewGrid();
+            Assert.Empty(Hit(1, 0, 2, null));
 
             NewRun();
-            Assert.Empty(Break(new Vector2(1, 0), 2));
+            NewGrid();
+            Assert.Empty(Hit(1, 0, 2, new Driller()));
         }
 
         [Fact]
