@@ -74,7 +74,7 @@ namespace BepInEx.Configuration
         {
             var definition = new ConfigDefinition(section, key);
             _bound.Add(definition);
-            return new ConfigEntry<T>(this, _file.TryGetValue(definition, out string text)
+            return new ConfigEntry<T>(this, defaultValue, _file.TryGetValue(definition, out string text)
                 ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)
                 : defaultValue);
         }
@@ -89,11 +89,14 @@ namespace BepInEx.Configuration
         private readonly ConfigFile _file;
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, T value)
+        internal ConfigEntry(ConfigFile file, T defaultValue, T value)
         {
             _file = file;
+            DefaultValue = defaultValue;
             _value = value;
         }
+
+        public T DefaultValue { get; }
 
         public T Value
         {

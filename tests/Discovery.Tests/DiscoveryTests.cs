@@ -114,7 +114,7 @@ namespace SCTPerks.Tests
             Assert.Contains("Perk Découverte chargée", _loadLog);
             Assert.True(PerkPlugin.Enabled.Value);
             Assert.True(PerkPlugin.ShowInHud.Value);
-            Assert.Equal(5f, PerkPlugin.MaxValue.Value);
+            Assert.Equal((4f, 5f), (PerkPlugin.MaxValue.DefaultValue, PerkPlugin.MaxValue.Value));
             Assert.Equal(1f, PerkPlugin.Deltas[Epic].Value);
             Assert.Equal(2f, PerkPlugin.Deltas[Legendary].Value);
             Assert.False(_perk.Config.ContainsKey(new ConfigDefinition("Rarete", "Common")));
