@@ -196,7 +196,7 @@ namespace SCTPerks
         /// Instance id of the HUD that owns _line; a new HUD instance makes the cached line stale,
         /// so a fresh one is created.
         /// </summary>
-        private static int _hud;
+        private static int _hudId;
 
         private static void Postfix(PlayerStatsHUD __instance)
         {
@@ -228,7 +228,7 @@ namespace SCTPerks
             int id = hud.GetInstanceID();
             // No line is created while there is nothing to show, so the stats list gains an entry
             // only once the perk has been taken.
-            if (_line == null || _hud != id)
+            if (_line == null || _hudId != id)
             {
                 if (!show)
                 {
@@ -237,7 +237,7 @@ namespace SCTPerks
                 Transform container = hud.statsContainer != null ? hud.statsContainer : hud.transform;
                 _line = UnityEngine.Object.Instantiate(hud.playerStatPrefab, container);
                 _line.name = "PlayerStat_SCT_" + (int)def.Type;
-                _hud = id;
+                _hudId = id;
             }
 
             if (show)
