@@ -257,9 +257,9 @@ namespace SCTPerks
             Safe.Run("Perk " + PerkPlugin.Definition.Name.Fr + " ajout", () => Register(__instance));
         }
 
-        private static void Register(TemporaryUpgradeManager __instance)
+        private static void Register(TemporaryUpgradeManager manager)
         {
-            Il2CppSystem.Collections.Generic.List<TemporaryUpgradeScaling> table = __instance._temporaryScalings;
+            Il2CppSystem.Collections.Generic.List<TemporaryUpgradeScaling> table = manager._temporaryScalings;
             // Awake may run more than once; this scan keeps the perk from being added to the
             // catalogue twice.
             for (int i = 0; i < table.Count; i++)
