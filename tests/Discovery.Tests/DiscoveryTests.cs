@@ -215,9 +215,12 @@ namespace SCTPerks.Tests
             void NewGrid()
             {
                 blocks = new BlockManager();
-                for (int i = 0; i < 81; i++)
+                for (int x = -4; x <= 4; x++)
                 {
-                    blocks.tiles[new Vector3Int(i % 9 - 4, i / 9 - 4, 0)] = new Tile { durability = 2, hasOre = true };
+                    for (int y = -4; y <= 4; y++)
+                    {
+                        blocks.tiles[new Vector3Int(x, y, 0)] = new Tile { durability = 2, hasOre = true };
+                    }
                 }
             }
 
